@@ -1,0 +1,8 @@
+namespace TELVIRIX.CommonLib
+{
+    public enum TELVIRIXEnvironment
+    {
+        Prod,
+        Beta
+    }
+}
