@@ -159,31 +159,31 @@ namespace TELVIRIX.Core.TELVIRIX
                 //Update Detector
                 if (DownloadDetector().IsError())
                 {
-                    return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                    return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
                 }
 
                 //Get Optimized games list
                 if (ListOptimizedGames(out List<GameInfo> optimizedGames).IsError())
                 {
-                    return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                    return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
                 }
 
                 //Update profiles and wrappers
                 if (UpdateProfilesAndWrappers(optimizedGames).IsError())
                 {
-                    return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                    return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
                 }
 
                 //Get Detected games list
                 if (ListDetectedGames(out List<GameInfo> detectedGames).IsError())
                 {
-                    return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                    return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
                 }
 
                 //Update IGT
                 if (UpdateIGTAssets(detectedGames).IsError())
                 {
-                    return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                    return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
                 }
                 return (IntPtr)ReturnCode.OK;
             }
@@ -249,7 +249,7 @@ namespace TELVIRIX.Core.TELVIRIX
             }
             if (applyErrors >= games.Count || optimizationErrors >= games.Count || statusVerificationErros >= games.Count)
             {
-                return (IntPtr)ReturnCode.DOWNLOAD_UNSUCCESSFUL;
+                return (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
             }
 
             return (IntPtr)ReturnCode.OK;
@@ -578,7 +578,7 @@ namespace TELVIRIX.Core.TELVIRIX
                     return res;
                 }
 
-                return offline ? (IntPtr)ReturnCode.DETECTED_GAMES_LIST_MIGHT_BE_OUTDATED : IntPtr.Zero;
+                return offline ? (IntPtr)ReturnCode.DETECTION_USED_OFFLINE_DATA : IntPtr.Zero;
             }
             catch (Exception ex)
             {
@@ -794,12 +794,12 @@ namespace TELVIRIX.Core.TELVIRIX
             }
             else
             {
-                return (IntPtr)ReturnCode.DETECTOR_NOT_FOUND;
+                return (IntPtr)ReturnCode.DETECTOR_DLL_NOT_FOUND;
             }
 
             if (!libLoader.Loaded)
             {
-                return (IntPtr)ReturnCode.ERROR_LOADING_EXTERNAL_DLL;
+                return (IntPtr)ReturnCode.ASSEMBLY_LOAD_ERROR;
             }
             return IntPtr.Zero;
         }
@@ -861,15 +861,22 @@ namespace TELVIRIX.Core.TELVIRIX
 
                 if (game.TelvirixIGTModules == null) //Check if null.
                 {
-                    return (IntPtr)ReturnCode.AGSIGTMODULES_NOT_FOUND;
+                    return (IntPtr)ReturnCode.DB_MISSING_AGSGAMEAVAILABLEIGT_RECORD;
                 }
 
                 if (!game.TelvirixIGTModules.Where(m => m.Profile == profileId && m.Profiled == 1).Any()) //Check if not found.
                 {
-                    return (IntPtr)ReturnCode.IGT_PROFILE_NOT_FOUND;
+                    return (IntPtr)ReturnCode.IGT_LIBRARY_DESCRIPTION_NOT_FOUND;
                 }
 
                 res = PrepareIGTManager(out LibLoader libLoader);
+                if (res.IsError())
+                {
+                    return res;
+                }
+
+                res = new FileProvider(TELVIRIXConfiguration).DownloadOrUpdateIGTLibrary(titleId);
+                CheckDownloadResult(res);
                 if (res.IsError())
                 {
                     return res;
@@ -961,7 +968,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 return (IntPtr)ReturnCode.IGT_PROFILE_IS_NOT_DETECTED;
             }
 
-            IntPtr result = (IntPtr)ReturnCode.IGT_AVAILABLE_BUT_NOT_COMPATIBLE_WITH_DRIVER;
+            IntPtr result = (IntPtr)ReturnCode.IGT_DRIVER_REQUIREMENTS_NOT_MET;
             foreach (VideoController videoController in SystemInfo.GetVideoControllersData())
             {
                 if (videoController.DriverVersion.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Length == 4 &&
@@ -1031,11 +1038,11 @@ namespace TELVIRIX.Core.TELVIRIX
             }
             else
             {
-                return (IntPtr)ReturnCode.IGTMANAGER_NOT_FOUND;
+                return (IntPtr)ReturnCode.IGT_MANAGER_DLL_NOT_FOUND;
             }
             if (!libLoader.Loaded)
             {
-                return (IntPtr)ReturnCode.ERROR_LOADING_EXTERNAL_DLL;
+                return (IntPtr)ReturnCode.ASSEMBLY_LOAD_ERROR;
             }
             return IntPtr.Zero;
         }
@@ -1085,7 +1092,7 @@ namespace TELVIRIX.Core.TELVIRIX
                     return res;
                 }
 
-                return LibLoader.InvokeMethod(libLoader, "IsProfileApplicable", profileId);
+                return LibLoader.InvokeMethod(libLoader, "CheckIfProfileApplicable", profileId);
             }
             catch (Exception ex)
             {
@@ -1299,11 +1306,11 @@ namespace TELVIRIX.Core.TELVIRIX
             }
             else
             {
-                return (IntPtr)ReturnCode.WRAPPER_NOT_FOUND;
+                return (IntPtr)ReturnCode.WRAPPER_DLL_NOT_FOUND;
             }
             if (!libLoader.Loaded)
             {
-                return (IntPtr)ReturnCode.ERROR_LOADING_EXTERNAL_DLL;
+                return (IntPtr)ReturnCode.ASSEMBLY_LOAD_ERROR;
             }
             return IntPtr.Zero;
         }

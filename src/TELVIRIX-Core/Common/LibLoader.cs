@@ -75,7 +75,7 @@ namespace TELVIRIX.Core.Common
             return result;
         }
 
-        public static IntPtr InvokeMethod(LibLoader libLoader, string methodName, object[] args = null)
+        public static IntPtr InvokeMethod(LibLoader libLoader, string methodName, params object[] args)
         {
             if (args == null)
                 args = new object[0];

@@ -128,6 +128,8 @@ namespace TELVIRIX.Core.Common
 
         private void SetLogger()
         {
+            Logger.LoggerLevel = LoggerLevel;
+            Logger.LogFilePath = Path.Combine(StorageDirPath, LogFileName);
         }
     }
 }

@@ -115,7 +115,7 @@ namespace TELVIRIX.Core.Data
 
                         // Server error - offline mode
                         if (returnCode.IsError())
-                            return (nint)ReturnCode.FILE_OUTDATED;
+                            return (nint)ReturnCode.USING_OFFLINE_DATA;
                         
                         // Local file up to date
                         GetLocalFileVersion(out var localVersion, filePath);
@@ -134,7 +134,7 @@ namespace TELVIRIX.Core.Data
                     returnCode = Download(fileType, titleId, profileId);
 
                     if (returnCode.IsError())
-                        return (nint)ReturnCode.FILE_OUTDATED;
+                        return (nint)ReturnCode.USING_OFFLINE_DATA;
 
                     if (fileType == FileType.Profile)
                     {
@@ -168,15 +168,15 @@ namespace TELVIRIX.Core.Data
                         switch (fileType)
                         {
                             case FileType.Detector:
-                                return (nint)ReturnCode.DETECTOR_NOT_FOUND;
+                                return (nint)ReturnCode.DETECTOR_DLL_NOT_FOUND;
                             case FileType.Wrapper:
-                                return (nint)ReturnCode.WRAPPER_NOT_FOUND;
+                                return (nint)ReturnCode.WRAPPER_DLL_NOT_FOUND;
                             case FileType.Profile:
-                                return (nint)ReturnCode.PROFILE_NOT_FOUND;
+                                return (nint)ReturnCode.SETTINGS_ZIP_NOT_FOUND;
                             case FileType.IGTManager:
-                                return (nint)ReturnCode.IGT_MANAGER_NOT_FOUND;
+                                return (nint)ReturnCode.IGT_MANAGER_DLL_NOT_FOUND;
                             case FileType.IGTLibrary:
-                                return (nint)ReturnCode.IGT_LIB_NOT_FOUND;
+                                return (nint)ReturnCode.IGT_LIBRARY_NOT_FOUND;
                             default:
                                 throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
                         }
@@ -185,7 +185,7 @@ namespace TELVIRIX.Core.Data
                     return returnCode;
 
                 default:
-                    return (nint)ReturnCode.NA;
+                    return (nint)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -235,23 +235,23 @@ namespace TELVIRIX.Core.Data
             switch (fileType)
             {
                 case FileType.Detector:
-                    returnCode = Retry.OnExpectedValue(()=>Api.DownloadDetectorZip(tempZipPath), (nint)ReturnCode.GONE);
+                    returnCode = Retry.OnExpectedValue(()=>Api.DownloadDetectorZip(tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Wrapper:
                     returnCode = Retry.OnExpectedValue(() => Api.DownloadWrapperZip(titleId.Value, tempZipPath),
-                        (nint)ReturnCode.GONE);
+                        (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Profile:
                     returnCode = Retry.OnExpectedValue(() =>
                         Api.DownloadGameProfile(TelvirixConfiguration.PlatformId, titleId.Value,
-                            profileId.Value, tempZipPath), (nint)ReturnCode.GONE);
+                            profileId.Value, tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTManager:
-                    returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTManagerZip(tempZipPath), (nint)ReturnCode.GONE);
+                    returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTManagerZip(tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTLibrary:
                     returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTLibZip(titleId.Value, tempZipPath),
-                        (nint)ReturnCode.GONE);
+                        (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, "Wrong file type provided");
@@ -272,7 +272,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="filePath">Path to the file with the version to add or update</param>
         /// <param name="titleId">TitleId of the game file to update/download</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
-        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.DB_ERROR"/> on db error</returns>
+        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.DB_OPERATION_EXCEPTION"/> on db error</returns>
         private nint AddOrUpdateFileVersion(int currentVersion, string filePath, int? titleId = null,
             int? profileId = null)
         {
@@ -305,21 +305,21 @@ namespace TELVIRIX.Core.Data
                 Logger.Error($"I/O error while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.IO_ERROR;
+                return (nint)ReturnCode.FILE_EXTRACT_IO_ERROR;
             }
             catch (UnauthorizedAccessException e)
             {
                 Logger.Error($"Unauthorized access while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.UA_ACCESS;
+                return (nint)ReturnCode.FILE_EXTRACT_UNAUTHORIZED_ACCESS_ERROR;
             }
             catch (Exception e)
             {
                 Logger.Error($"Unknown error while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.NA;
+                return (nint)ReturnCode.UNKNOWN_ERROR;
             }
 
             Storage.ClearDirectory(tempDir, true);
@@ -363,24 +363,24 @@ namespace TELVIRIX.Core.Data
             switch (fileType)
             {
                 case FileType.Detector:
-                    returnCode = Retry.OnExpectedValue(() => Api.GetDetectorVersion(out version), (nint)ReturnCode.GONE);
+                    returnCode = Retry.OnExpectedValue(() => Api.GetDetectorVersion(out version), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Wrapper:
                     returnCode = Retry.OnExpectedValue(() => Api.GetWrapperVersion(out version, titleId.Value),
-                        (nint)ReturnCode.GONE);
+                        (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Profile:
                     returnCode = Retry.OnExpectedValue(() =>
                         Api.GetGameProfileVersion(out version, TelvirixConfiguration.PlatformId, titleId.Value,
-                            profileId.Value), (nint)ReturnCode.GONE);
+                            profileId.Value), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTManager:
                     returnCode = 
-                        Retry.OnExpectedValue(() => Api.GetIGTManagerVersion(out version), (nint)ReturnCode.GONE);
+                        Retry.OnExpectedValue(() => Api.GetIGTManagerVersion(out version), (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTLibrary:
                     returnCode = Retry.OnExpectedValue(() => Api.GetIGTLibVersion(titleId.Value, out version),
-                        (nint)ReturnCode.GONE);
+                        (nint)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
@@ -397,7 +397,7 @@ namespace TELVIRIX.Core.Data
         /// </summary>
         /// <param name="localVersion">Returned out param of the version</param>
         /// <param name="filePath">Path to the file to get the version for</param>
-        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.INVALID_VERSION"/> when no version found</returns>
+        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.DB_ENTRY_NOT_FOUND"/> when no version found</returns>
         private nint GetLocalFileVersion(out int localVersion, string filePath)
         {
             nint returnCode;
@@ -413,7 +413,7 @@ namespace TELVIRIX.Core.Data
             {
                 Logger.Warning("Unable to get " + Path.GetFileName(filePath) + " version from DB");
                 localVersion = -1;
-                return (nint)ReturnCode.INVALID_VERSION;
+                return (nint)ReturnCode.DB_ENTRY_NOT_FOUND;
             }
 
             localVersion = telvirixFile.Version;
@@ -426,7 +426,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="titleId">TitleId of the game file to update/download, can be found in API</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
         /// <param name="profilePath">Path to the game profile</param>
-        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.NA"/> otherwise</returns>
+        /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.UNKNOWN_ERROR"/> otherwise</returns>
         internal nint UpdateProfileDbEntry(int titleId, int profileId, string profilePath)
         {
             using (var telvirixDb = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))

@@ -424,7 +424,7 @@ namespace TELVIRIX.Core.TELVIRIX
             if (CredentialManager is null)
             {
                 Logger.Error("Connection parameters not specified");
-                return (IntPtr)ReturnCode.WRAPPER_MISSING_EXTERNAL_PARAMS;
+                return (IntPtr)ReturnCode.DB_CONNECTION_PARAMETERS_NOT_SPECIFIED;
             }
 
             Logger.Info("Verifying DB connection");
@@ -433,7 +433,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 if (dbConMan.ConnectionStatus.IsError())
                 {
                     Logger.Error("Unable to connect to the database");
-                    return (IntPtr)ReturnCode.MONGO_CONNECTION_FAILED;
+                    return (IntPtr)ReturnCode.DB_CONNECTION_ERROR;
                 }
 
                 Logger.Info("DB Connection: OK");
@@ -451,7 +451,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 if (!new FileInfo(ExecutableLocation).Exists)
                 {
                     Logger.Error($"File {ExecutableLocation} not exists");
-                    return (IntPtr)ReturnCode.EXECUTABLE_NOT_FOUND;
+                    return (IntPtr)ReturnCode.APP_EXE_NOT_FOUND;
                 }
 
                 return retVal;
@@ -462,7 +462,7 @@ namespace TELVIRIX.Core.TELVIRIX
         {
             CacheLocation = TelvirixConfiguration.StorageDirPath;
             if (string.IsNullOrEmpty(CacheLocation))
-                return (IntPtr)ReturnCode.CACHE_PATH_NOT_FOUND;
+                return (IntPtr)ReturnCode.MISSING_CACHE_LOCATION_PATH;
             return IntPtr.Zero;
         }
 
@@ -477,7 +477,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 if (!Directory.Exists(ProfilePath))
                 {
                     Logger.Error($"Profile path: {ProfilePath} not exists!");
-                    return (IntPtr)ReturnCode.PROFILE_FOLDER_NOT_FOUND;
+                    return (IntPtr)ReturnCode.PROFILE_DIRECTORY_NOT_FOUND;
                 }
 
                 Logger.Info($"Profile Path - {ProfilePath}");
@@ -506,12 +506,12 @@ namespace TELVIRIX.Core.TELVIRIX
             if (!ZipFileContainsRequiredFiles(ProfileFileNames,
                 GameSettingFiles.Select(s => s.FileName)))
             {
-                return (IntPtr)ReturnCode.SETTINGS_ZIP_MISSING_DATA;
+                return (IntPtr)ReturnCode.SETTINGS_ZIP_CONFIG_FILES_ERROR;
             }
 
             if (!AllFilesForReplacementExists(ProfileFileNames, GameSettingFiles))
             {
-                return (IntPtr)ReturnCode.MISSING_REPLACEMENT_FILE;
+                return (IntPtr)ReturnCode.MISSING_USER_CONFIG_FILES;
             }
 
             return IntPtr.Zero;
@@ -571,7 +571,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured while extracting zip file");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.ZIP_EXTRACT_ERROR;
+                return (IntPtr)ReturnCode.SETTINGS_ZIP_EXTRACTION_ERROR;
             }
 
             ZipArchive.Dispose();
@@ -590,7 +590,7 @@ namespace TELVIRIX.Core.TELVIRIX
 
             Logger.Error("Error while extracting zip file");
             Storage.ClearDirectory(GetTempDirectoryPath(CacheLocation), false);
-            return (IntPtr)ReturnCode.ZIP_EXTRACT_ERROR;
+            return (IntPtr)ReturnCode.SETTINGS_ZIP_EXTRACTION_ERROR;
         }
 
         protected IntPtr SetupTempDirectory()
@@ -613,7 +613,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured on temp directory setup");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.TEMP_FOLDER_SETUP_ERROR;
+                return (IntPtr)ReturnCode.TEMP_DIRECTORY_SETUP_ERROR;
             }
 
             return IntPtr.Zero;
@@ -639,7 +639,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured on restore directory setup");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.RESTORE_FOLDER_SETUP_ERROR;
+                return (IntPtr)ReturnCode.RESTORE_DIRECTORY_SETUP_ERROR;
             }
 
             return IntPtr.Zero;
@@ -669,7 +669,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured creating temporary backup");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.TEMP_BACKUP_ERROR;
+                return (IntPtr)ReturnCode.TEMPORARY_BACKUP_CONFIGURATION_ERROR;
             }
 
             return IntPtr.Zero;
@@ -721,7 +721,7 @@ namespace TELVIRIX.Core.TELVIRIX
                     {
                         Logger.Error("An error occured creating temporary backup");
                         Logger.Error("Exception " + e.Message);
-                        return (IntPtr)ReturnCode.RESTORE_BACKUP_ERROR;
+                        return (IntPtr)ReturnCode.RESTORE_CREATION_ERROR;
                     }
                 default:
                     return IntPtr.Zero;
@@ -834,7 +834,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 }
 
             return (IntPtr)(((regexReplacementError || resolutionReplacementError)
-                ? (int)ReturnCode.SETTINGS_REPLACEMENT_ERROR
+                ? (int)ReturnCode.REGEX_REPLACEMENT_ERROR
                 : 0));
         }
 
@@ -1195,7 +1195,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("Failed to save file");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.USER_FILE_SAVE_ERROR;
+                return (IntPtr)ReturnCode.SAVING_SETTING_FILE_FAILED;
             }
 
             return IntPtr.Zero;
@@ -1286,7 +1286,7 @@ namespace TELVIRIX.Core.TELVIRIX
                     Logger.Error(
                         $"Error while restoring file - {file.OriginalFileName} ({file.LocationPath})");
                     Logger.Error("Exception " + e.Message);
-                    return (IntPtr)ReturnCode.BACKUP_RESTORE_ERROR;
+                    return (IntPtr)ReturnCode.RESTORE_FILE_MOVE_ERROR;
                 }
             }
 
@@ -1317,7 +1317,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("Error at ClearRestore");
                 Logger.Error("Exception " + e.Message);
-                return (IntPtr)ReturnCode.CACHE_CLEAR_ERROR;
+                return (IntPtr)ReturnCode.CLEANUP_ERROR;
             }
         }
 

@@ -73,7 +73,7 @@ namespace TELVIRIX.Core.Data
             {
                 detectedGames = db.Games.GetAllDetected().ToList();
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         internal IntPtr GetGame(out Game game, int titleId)
@@ -100,7 +100,7 @@ namespace TELVIRIX.Core.Data
             profileAvailable = false;
 
             dynamic profileInfo = null;
-            var getResult = Retry.OnExpectedValue(() => Api.GetGameProfileInfo(out profileInfo, titleId, TelvirixConfiguration.PlatformId), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetGameProfileInfo(out profileInfo, titleId, TelvirixConfiguration.PlatformId), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError())
             {
                 return getResult;
@@ -111,7 +111,7 @@ namespace TELVIRIX.Core.Data
                 profileAvailable = true;
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         internal IntPtr CheckAllGamesProfileAvailability(out Dictionary<int, bool> profileAvailable, List<Game> games)
@@ -126,12 +126,12 @@ namespace TELVIRIX.Core.Data
                 {
                     profileAvailable.Add(game.TitleId, false);
                 }
-                return ReturnCode.USING_OFFLINE_DATA;
+                return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
             }
 
             // [{"titleId":1, "profiles":[1]}, ...
             List<dynamic> profilesInfo = null;
-            var getResult = Retry.OnExpectedValue(() => Api.GetAllGamesProfileInfo(out profilesInfo, TelvirixConfiguration.PlatformId), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetAllGamesProfileInfo(out profilesInfo, TelvirixConfiguration.PlatformId), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError() && (TelvirixConfiguration.DownloadMode == TelvirixConfiguration.DownloadOption.ForceDownload))
             {
                 return getResult;
@@ -156,7 +156,7 @@ namespace TELVIRIX.Core.Data
                     }
                 }
 
-                return ReturnCode.USING_OFFLINE_DATA;
+                return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
             }
 
             // Parse it into dict
@@ -172,7 +172,7 @@ namespace TELVIRIX.Core.Data
                 }
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace TELVIRIX.Core.Data
 
             // [{"titleId":1, "profiles":[1]}, ...
             var profileInfos = new List<dynamic>();
-            var getResult = Retry.OnExpectedValue(() => Api.GetAllGamesProfileInfo(out profileInfos, TelvirixConfiguration.PlatformId), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetAllGamesProfileInfo(out profileInfos, TelvirixConfiguration.PlatformId), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError())
             {
                 using (var db = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
@@ -213,7 +213,7 @@ namespace TELVIRIX.Core.Data
                     }
                 }
 
-                return ReturnCode.USING_OFFLINE_DATA;
+                return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
             }
 
             // From API
@@ -228,7 +228,7 @@ namespace TELVIRIX.Core.Data
                 Logger.Verbose($"Added game profile info for {titleId}");
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace TELVIRIX.Core.Data
             profiles = new List<int>();
             dynamic profileInfo = null; // Just for API
 
-            var getResult = Retry.OnExpectedValue(() => Api.GetGameProfileInfo(out profileInfo, titleId, TelvirixConfiguration.PlatformId), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetGameProfileInfo(out profileInfo, titleId, TelvirixConfiguration.PlatformId), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError())
             {
                 using (var db = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
@@ -253,7 +253,7 @@ namespace TELVIRIX.Core.Data
                     }
 
                     profiles = availableProfiles.Select(s => s.ProfileId).ToList();
-                    return ReturnCode.USING_OFFLINE_DATA;
+                    return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
                 }
             }
 
@@ -266,7 +266,7 @@ namespace TELVIRIX.Core.Data
                 }
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         public IntPtr GetLocalCorePackageVersion(out int version)
@@ -306,12 +306,12 @@ namespace TELVIRIX.Core.Data
                         var isParsed = int.TryParse(jsonStorage.Content, out var dbVersion);
                         version = isParsed ? dbVersion : int.MaxValue;
 
-                        return ReturnCode.OK;
+                        return (IntPtr)ReturnCode.OK;
                     }
                 }
 
                 apiVersion = 0;
-                var returnCode = Retry.OnExpectedValue(() => Api.GetTELVIRIXCoreVersion(out apiVersion), ReturnCode.NOT_FOUND);
+                var returnCode = Retry.OnExpectedValue(() => Api.GetTELVIRIXCoreVersion(out apiVersion), (IntPtr)ReturnCode.API_NO_CONTENT);
 
                 // Regardless of an error - store/update the value
                 db.JsonStorages.AddOrUpdate(new JsonStorage("coreVersion", apiVersion.ToString(), apiVersion));
@@ -344,10 +344,10 @@ namespace TELVIRIX.Core.Data
             {
                 Logger.Error("MasterJson is missing from DB");
                 masterJsonStorage = null;
-                return ReturnCode.DB_MISSING_MASTERJSON;
+                return (IntPtr)ReturnCode.DB_MISSING_MASTER_JSON;
             }
 
-            return ReturnCode.USING_OFFLINE_DATA;
+            return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace TELVIRIX.Core.Data
 
             Logger.Info("Downloading latest master json");
             string downloadedMasterJson = null;
-            var getResult = Retry.OnExpectedValue(() => Api.GetMasterJson(out downloadedMasterJson), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetMasterJson(out downloadedMasterJson), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError())
             {
                 return getResult;
@@ -382,7 +382,7 @@ namespace TELVIRIX.Core.Data
             if (onlineVersion == null)
             {
                 var tempMasterJsonVersion = 0;
-                Retry.OnExpectedValue(() => Api.GetMasterJsonVersion(out tempMasterJsonVersion), ReturnCode.NOT_FOUND);
+                Retry.OnExpectedValue(() => Api.GetMasterJsonVersion(out tempMasterJsonVersion), (IntPtr)ReturnCode.API_NO_CONTENT);
                 onlineVersion = tempMasterJsonVersion;
             }
 
@@ -390,10 +390,10 @@ namespace TELVIRIX.Core.Data
             masterJsonStorage = new JsonStorage("MasterJson", downloadedMasterJson, ((int) onlineVersion));
             if (string.IsNullOrEmpty(masterJsonStorage.Content))
             {
-                return ReturnCode.UNKNOWN_ERROR;
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -412,13 +412,13 @@ namespace TELVIRIX.Core.Data
                 if ((DateTime.UtcNow - dbJsonStorage.DownloadDate).TotalMinutes < 5)
                 {
                     masterJsonStorage = dbJsonStorage;
-                    return ReturnCode.OK;
+                    return (IntPtr)ReturnCode.OK;
                 }
             }
 
             // Otherwise Check for version update and download if newer version is available on the server
             var onlineMasterJsonVersion = 0;
-            Retry.OnExpectedValue(() => Api.GetMasterJsonVersion(out onlineMasterJsonVersion), ReturnCode.NOT_FOUND);
+            Retry.OnExpectedValue(() => Api.GetMasterJsonVersion(out onlineMasterJsonVersion), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (dbJsonStorage == null || onlineMasterJsonVersion > dbJsonStorage.Version)
             {
                 // Download whole Json from the server
@@ -458,7 +458,7 @@ namespace TELVIRIX.Core.Data
                     return addUpdateResult;
                 }
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -479,15 +479,15 @@ namespace TELVIRIX.Core.Data
             {
                 Logger.Error("Problem with deserializing Master json:");
                 Logger.Error(e.Message);
-                return ReturnCode.JSON_DESERIALIZATION_EXCEPTION;
+                return (IntPtr)ReturnCode.MASTERJSON_DESERIALIZATION_ERROR;
             }
             catch (Exception e)
             {
                 Logger.Error("Unknown error while deserializing Master json:");
                 Logger.Error(e.Message);
-                return ReturnCode.UNKNOWN_ERROR;
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         // Should be only used for tests, hence internal
@@ -507,7 +507,7 @@ namespace TELVIRIX.Core.Data
                     return addUpdateResult;
                 }
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         private IntPtr GetAllGamesFromDb(out List<Game> gamesList)
@@ -531,7 +531,8 @@ namespace TELVIRIX.Core.Data
             }
 
             // Store
-            return AddOrUpdateGames(gamesList);
+            returnCode = AddOrUpdateGames(gamesList);
+            return returnCode.IsError() ? returnCode : (IntPtr)ReturnCode.USING_OFFLINE_DATA;
         }
 
         private IntPtr GetAllGamesFromApi(out List<Game> gamesList)
@@ -569,7 +570,7 @@ namespace TELVIRIX.Core.Data
 
             // Will try to download from API
             getResult = GetAllGamesFromApi(out gamesList);
-            if (getResult.IsError())
+            if (getResult.IsError() || getResult.Is(ReturnCode.USING_OFFLINE_DATA))
             {
                 // DB backup
                 var dbResult = GetAllGamesFromDb(out gamesList);
@@ -601,7 +602,7 @@ namespace TELVIRIX.Core.Data
                     gamesList.Add(game);
                 }
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         private IntPtr GetAllGameDataModels(out List<GameDataModel> gameDataModels)
@@ -623,7 +624,7 @@ namespace TELVIRIX.Core.Data
             }
             if (getResult.Is(ReturnCode.USING_OFFLINE_DATA))
             {
-                return ReturnCode.USING_OFFLINE_DATA;
+                return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
             }
 
             return desResult;
@@ -646,10 +647,10 @@ namespace TELVIRIX.Core.Data
 
                 if (gamesCount <= 0)
                 {
-                    return ReturnCode.DB_COMPLETE_GAME_UPDATE_FAIL;
+                    return (IntPtr)ReturnCode.DB_UNABLE_TO_UPDATE_GAME_ENTRIES;
                 }
             }
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -665,19 +666,19 @@ namespace TELVIRIX.Core.Data
             try
             {
                 gameDataModel = JsonConvert.DeserializeObject<GameDataModel>(titleJson);
-                return ReturnCode.OK;
+                return (IntPtr)ReturnCode.OK;
             }
             catch (JsonSerializationException e)
             {
                 Logger.Error("Problem with deserializing title json:");
                 Logger.Error(e.Message);
-                return ReturnCode.JSON_DESERIALIZATION_TITLEJSON_EXCEPTION;
+                return (IntPtr)ReturnCode.TITLEJSON_DESERIALIZATION_ERROR;
             }
             catch (Exception e)
             {
                 Logger.Error("Unknown error while deserializing title json:");
                 Logger.Error(e.Message);
-                return ReturnCode.UNKNOWN_ERROR;
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -694,7 +695,7 @@ namespace TELVIRIX.Core.Data
             gameDataModel = null;
 
             string titleJson = null;
-            var getResult = Retry.OnExpectedValue(() => Api.GetTitleJson(out titleJson, titleId), ReturnCode.NOT_FOUND);
+            var getResult = Retry.OnExpectedValue(() => Api.GetTitleJson(out titleJson, titleId), (IntPtr)ReturnCode.API_NO_CONTENT);
             if (getResult.IsError())
             {
                 return getResult;
@@ -706,7 +707,7 @@ namespace TELVIRIX.Core.Data
                 return desResult;
             }
 
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -733,10 +734,10 @@ namespace TELVIRIX.Core.Data
             gameDataModel = gameDataModels.Find(s => s.TitleId == titleId);
             if (gameDataModel == null)
             {
-                return ReturnCode.DB_MISSING_GAME_FROM_MASTERJSON;
+                return (IntPtr)ReturnCode.DB_GAME_NOT_FOUND;
             }
 
-            return ReturnCode.USING_OFFLINE_DATA;
+            return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
         }
 
         private IntPtr GetGameFromDb(out Game game, int titleId)
@@ -756,7 +757,7 @@ namespace TELVIRIX.Core.Data
                 }
                 game = Converter.ConvertApiToDb(gameDataModel);
             }
-            return ReturnCode.USING_OFFLINE_DATA;
+            return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
         }
 
         private IntPtr GetGameFromApi(out Game game, int titleId)
@@ -804,7 +805,7 @@ namespace TELVIRIX.Core.Data
                 }
             }
             
-            return ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -851,7 +852,7 @@ namespace TELVIRIX.Core.Data
                     {
                         // On purpose to nullify return value
                         returnValue = default(TReturn);
-                        return ReturnCode.NOT_FOUND;
+                        return (IntPtr)ReturnCode.API_NO_CONTENT;
                     }
 
                     // Storing data
@@ -861,7 +862,7 @@ namespace TELVIRIX.Core.Data
                     return getFromDb(out returnValue);
                 default:
                     returnValue = default(TReturn);
-                    return ReturnCode.UNKNOWN_ERROR;
+                    return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -894,7 +895,7 @@ namespace TELVIRIX.Core.Data
                     {
                         // On purpose to nullify return value
                         returnValue = default(TReturn);
-                        return ReturnCode.NOT_FOUND;
+                        return (IntPtr)ReturnCode.API_NO_CONTENT;
                     }
 
                     // Storing data
@@ -904,7 +905,7 @@ namespace TELVIRIX.Core.Data
                     return getFromDb(out returnValue, param);
                 default:
                     returnValue = default(TReturn);
-                    return ReturnCode.UNKNOWN_ERROR;
+                    return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
     }

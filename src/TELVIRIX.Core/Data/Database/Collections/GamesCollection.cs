@@ -6,7 +6,6 @@ using TELVIRIX.Core.Data.Database.Interfaces;
 using TELVIRIX.Core.Data.Database.Models;
 using LiteDB;
 using ReturnCode = TELVIRIX.CommonLib.ReturnCode;
-using Convert = TELVIRIX.Core.Services.Convert;
 
 namespace TELVIRIX.Core.Data.Database.Collections
 {
@@ -26,7 +25,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             game = games.Include(s => s.TelvirixGameAvailableProfiles)
                 .FindOne(s => s.TitleId == id);
 
-            return game == null ? (System.IntPtr)ReturnCode.GAME_NOT_FOUND : (System.IntPtr)ReturnCode.SUCCESS;
+            return game == null ? (System.IntPtr)ReturnCode.DB_GAME_NOT_FOUND : (System.IntPtr)ReturnCode.OK;
         }
 
         public IEnumerable<Game> GetAll()
@@ -106,11 +105,11 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to add Game record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)ReturnCode.DB_OPERATION_EXCEPTION;
             }
 
             CommonLib.Logger.Verbose($"Game record Added - ({item.TitleId}) {item.TitleName}");
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr Update(Game item)
@@ -122,17 +121,17 @@ namespace TELVIRIX.Core.Data.Database.Collections
                 if (games.Update(item))
                 {
                     CommonLib.Logger.Verbose($"Game record Updated - ({item.TitleId}) {item.TitleName}");
-                    return (System.IntPtr)ReturnCode.SUCCESS;
+                    return (System.IntPtr)ReturnCode.OK;
                 }
 
                 CommonLib.Logger.Warning("Unable to update Game record - record not found");
-                return (System.IntPtr)ReturnCode.GAME_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_GAME_NOT_FOUND;
             }
             catch (LiteException e)
             {
                 CommonLib.Logger.Error("Unable to update Game record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
 
@@ -154,16 +153,16 @@ namespace TELVIRIX.Core.Data.Database.Collections
             try
             {
                 if (games.Delete(id))
-                    return (System.IntPtr)ReturnCode.SUCCESS;
+                    return (System.IntPtr)ReturnCode.OK;
 
                 CommonLib.Logger.Error($"Unable to remove Game record - '{id}' does not exists");
-                return (System.IntPtr)ReturnCode.GAME_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_GAME_NOT_FOUND;
             }
             catch (LiteException e)
             {
                 CommonLib.Logger.Error("Unable to remove Game record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
 
@@ -179,10 +178,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (detectionActions == null || !detectionActions.Any())
             {
                 CommonLib.Logger.Error($"No Telvirix Game Detection Actions found for {titleId} in database");
-                return (System.IntPtr)ReturnCode.INVALID_DETECTION_ACTION_ID;
+                return (System.IntPtr)ReturnCode.GAME_DETECTION_ACTIONS_ARE_MISSING;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr GetTelvirixGameDetectionStatus(out TelvirixGameDetectionStatus status, int titleId)
@@ -197,10 +196,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (status == null)
             {
                 CommonLib.Logger.Error($"Missing TELVIRIXGameDetection record for {titleId} in database");
-                return (System.IntPtr)ReturnCode.INVALID_DETECTION_ACTION_ID;
+                return (System.IntPtr)ReturnCode.DB_MISSING_AGSGAMEDETECTION_RECORD;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr GetExecutableLocation(out string location, int titleId)
@@ -216,11 +215,11 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (string.IsNullOrWhiteSpace(location))
             {
                 CommonLib.Logger.Error($"Empty executable location for {titleId} in database");
-                return (System.IntPtr)ReturnCode.EMPTY_EXE_LOCATION;
+                return (System.IntPtr)ReturnCode.DB_EMPTY_EXECUTABLE_LOCATION;
             }
 
             CommonLib.Logger.Verbose("Game executable - " + location);
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr GetAllTelvirixAvailableIGT(out List<TelvirixIGTModule> modules, int titleId)
@@ -236,10 +235,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Warning($"No igt available for {titleId} in database");
 
-                return (System.IntPtr)ReturnCode.GAME_IGT_DOESNT_EXISTS;
+                return (System.IntPtr)ReturnCode.DB_MISSING_AGSGAMEAVAILABLEIGT_RECORD;
             }
                 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr GetAllTelvirixAvailableProfiles(out List<TelvirixGameAvailableProfile> profiles, int titleId)
@@ -254,10 +253,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (profiles == null || !profiles.Any())
             {
                 CommonLib.Logger.Warning($"No profiles available for {titleId} in database");
-                return (System.IntPtr)ReturnCode.GAME_PROFILE_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_MISSING_AGSGAMEAVAILABLEPROFILE_RECORD;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr UpdateAllTelvirixAvailableProfiles(List<TelvirixGameAvailableProfile> profiles, int titleId)
@@ -291,17 +290,17 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (profile == null)
             {
                 CommonLib.Logger.Error($"Profile with ID:{profileId} doesn't exists for {titleId}");
-                return (System.IntPtr)ReturnCode.GAME_PROFILE_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_MISSING_AGSGAMEAVAILABLEPROFILE_RECORD;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr UpdateTelvirixGameAvailableProfile(TelvirixGameAvailableProfile profile, int titleId)
         {
             var result = GetAllTelvirixAvailableProfiles(out var profiles, titleId);
 
-            if (result.Is(ReturnCode.GAME_NOT_FOUND))
+            if (result.Is(ReturnCode.DB_GAME_NOT_FOUND))
                 return result;
 
             if (profiles == null)
@@ -331,9 +330,9 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (status == null)
             {
                 CommonLib.Logger.Error($"Missing TelvirixGameStatus record in DB for {titleId}");
-                return (System.IntPtr)ReturnCode.GAME_STATUS_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_MISSING_GAME_TELVIRIX_STATUS_RECORD;
             }
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr UpdateTelvirixGameStatus(TelvirixGameStatus status, int titleId)
@@ -367,10 +366,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (!profileId.HasValue)
             {
                 CommonLib.Logger.Error($"Game {titleId} doesn't have active profile");
-                return (System.IntPtr)ReturnCode.GAME_ACTIVE_PROFILE_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.DB_NO_ACTIVE_PROFILE;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr GetAllTelvirixGameRestoreFiles(out List<TelvirixGameRestoreFile> restoreFiles, int titleId)
@@ -385,10 +384,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (restoreFiles == null || !restoreFiles.Any())
             {
                 CommonLib.Logger.Error($"No files to restore for {titleId} in database");
-                return (System.IntPtr)ReturnCode.RESTORE_FILES_NOT_FOUND;
+                return (System.IntPtr)ReturnCode.NO_SETTINGS_TO_RESTORE;
             }
 
-            return (System.IntPtr)ReturnCode.SUCCESS;
+            return (System.IntPtr)ReturnCode.OK;
         }
 
         public System.IntPtr UpdateAllTelvirixGameRestoreFiles(List<TelvirixGameRestoreFile> restoreFiles, int titleId)

@@ -2,7 +2,6 @@ using TELVIRIX.CommonLib.Extensions;
 using TELVIRIX.Core.Data.Database.Interfaces;
 using TELVIRIX.Core.Data.Database.Models;
 using LiteDB;
-using Convert = TELVIRIX.Core.Services.Convert;
 
 namespace TELVIRIX.Core.Data.Database.Collections
 {
@@ -20,7 +19,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             var storages = Connection.GetCollection<JsonStorage>();
             storage = storages.FindById(jsonStorageName);
 
-            return storage == null ? (System.IntPtr)CommonLib.ReturnCode.EMPTY_JSON_STORAGE : (System.IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return storage == null ? (System.IntPtr)CommonLib.ReturnCode.DB_ENTRY_NOT_FOUND : (System.IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public System.IntPtr Add(JsonStorage item)
@@ -36,10 +35,10 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to add JsonStorage record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
 
-            return (System.IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return (System.IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public System.IntPtr Update(JsonStorage item)
@@ -49,7 +48,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             try
             {
                 if (storages.Update(item))
-                    return (System.IntPtr)CommonLib.ReturnCode.SUCCESS;
+                    return (System.IntPtr)CommonLib.ReturnCode.OK;
 
                 CommonLib.Logger.Warning("Unable to update JsonStorage record");
                 return (System.IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND;
@@ -58,7 +57,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to update JsonStorage record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
 
@@ -80,7 +79,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             try
             {
                 if (storages.Delete(jsonStorageName))
-                    return (System.IntPtr)CommonLib.ReturnCode.SUCCESS;
+                    return (System.IntPtr)CommonLib.ReturnCode.OK;
 
                 CommonLib.Logger.Error($"Unable to remove JsonStorage record - '{jsonStorageName}' does not exists");
                 return (System.IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND;
@@ -89,7 +88,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to remove JsonStorage record");
                 CommonLib.Logger.Error(e.Message);
-                return (System.IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (System.IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
     }

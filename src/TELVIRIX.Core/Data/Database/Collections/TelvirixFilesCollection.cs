@@ -4,7 +4,6 @@ using TELVIRIX.CommonLib.Extensions;
 using TELVIRIX.Core.Data.Database.Interfaces;
 using TELVIRIX.Core.Data.Database.Models;
 using LiteDB;
-using Convert = TELVIRIX.Core.Services.Convert;
 
 namespace TELVIRIX.Core.Data.Database.Collections
 {
@@ -23,7 +22,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             file = files.FindOne(s => s.FullPath == fullPath);
 
-            return file == null ? (IntPtr) CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr) CommonLib.ReturnCode.SUCCESS;
+            return file == null ? (IntPtr) CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr) CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetDetector(out TelvirixFile detector)
@@ -32,7 +31,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             detector = files.FindOne(s => s.FileName == "Detector.dll");
 
-            return detector == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return detector == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetCore(out TelvirixFile core)
@@ -41,7 +40,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             core = files.FindOne(s => s.FileName == "TELVIRIX.Core.dll");
 
-            return core == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return core == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetWrapper(out TelvirixFile wrapper, int titleId)
@@ -50,7 +49,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             wrapper = files.FindOne(s => s.FileName.Contains(".dll") && s.TitleId == titleId);
 
-            return wrapper == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return wrapper == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetIGTManager(out TelvirixFile igtManager)
@@ -59,7 +58,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             igtManager = files.FindOne(s => s.FileName == "IGTManager.dll");
 
-            return igtManager == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return igtManager == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetIGTLib(out TelvirixFile igtLib, int titleId)
@@ -68,7 +67,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
 
             igtLib = files.FindOne(s => s.FileName.Contains("igt") && s.FileName.Contains(".dll") && s.TitleId == titleId);
 
-            return igtLib == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return igtLib == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr GetProfile(out TelvirixFile profile, int titleId, int profileId = 1)
@@ -76,7 +75,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             var files = Connection.GetCollection<TelvirixFile>();
             profile = files.FindOne(s => s.FileName == "Settings.zip" && s.TitleId == titleId && s.ProfileId == profileId);
 
-            return profile == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return profile == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr Add(TelvirixFile item)
@@ -92,11 +91,11 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to add TelvirixFile record");
                 CommonLib.Logger.Error(e.Message);
-                return (IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
 
             CommonLib.Logger.Info("Added new TelvirixFile record");
-            return (IntPtr)CommonLib.ReturnCode.SUCCESS;
+            return (IntPtr)CommonLib.ReturnCode.OK;
         }
 
         public IntPtr Update(TelvirixFile item)
@@ -106,7 +105,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             try
             {
                 if (files.Update(item))
-                    return (IntPtr) CommonLib.ReturnCode.SUCCESS;
+                    return (IntPtr) CommonLib.ReturnCode.OK;
 
                 CommonLib.Logger.Warning("Unable to update TelvirixFile record - record not found");
                 return (IntPtr) CommonLib.ReturnCode.FILE_NOT_FOUND;
@@ -115,7 +114,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to update TelvirixFile record");
                 CommonLib.Logger.Error(e.Message);
-                return (IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
 
@@ -132,7 +131,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             try
             {
                 if (files.Delete(fullPath))
-                    return (IntPtr)CommonLib.ReturnCode.SUCCESS;
+                    return (IntPtr)CommonLib.ReturnCode.OK;
 
                 CommonLib.Logger.Error($"Unable to remove TelvirixFile record - '{fullPath}' does not exists");
                 return (IntPtr) CommonLib.ReturnCode.FILE_NOT_FOUND;
@@ -141,7 +140,7 @@ namespace TELVIRIX.Core.Data.Database.Collections
             {
                 CommonLib.Logger.Error("Unable to remove TelvirixFile record");
                 CommonLib.Logger.Error(e.Message);
-                return (IntPtr)CommonLib.ReturnCode.DB_UPDATE_FAILED;
+                return (IntPtr)CommonLib.ReturnCode.DB_OPERATION_EXCEPTION;
             }
         }
     }
