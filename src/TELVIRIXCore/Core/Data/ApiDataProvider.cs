@@ -570,7 +570,7 @@ namespace TELVIRIX.Core.Data
 
             // Will try to download from API
             getResult = GetAllGamesFromApi(out gamesList);
-            if (getResult.IsError() || getResult.Is(ReturnCode.USING_OFFLINE_DATA))
+            if (getResult.IsError())
             {
                 // DB backup
                 var dbResult = GetAllGamesFromDb(out gamesList);
