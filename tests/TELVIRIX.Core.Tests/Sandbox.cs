@@ -73,7 +73,7 @@ namespace TELVIRIX.Core.Tests
             string dir = Directory.CreateDirectory(Path.Combine(GamesDir, game)).FullName;
             string executable = Path.Combine(dir, game + ".exe");
             File.WriteAllText(executable, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/started.txt\"\n");
-            File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             File.WriteAllText(Path.Combine(dir, settingsFile), settings);
         }
 
