@@ -200,11 +200,15 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 return (IntPtr)ReturnCode.OK;
             }
+            IntPtr result = (IntPtr)ReturnCode.OK;
             foreach (GameInfo game in games)
             {
-                UpdateIGTStatus(game.TitleId).IsError();
+                if (UpdateIGTStatus(game.TitleId).IsError())
+                {
+                    result = (IntPtr)ReturnCode.ASSETS_UPDATE_FAILED;
+                }
             }
-            return (IntPtr)ReturnCode.OK;
+            return result;
         }
 
         private IntPtr UpdateProfilesAndWrappers(List<GameInfo> games)
@@ -714,6 +718,7 @@ namespace TELVIRIX.Core.TELVIRIX
         {
             try
             {
+                UsingOfflineData = TELVIRIXConfiguration.DownloadMode == TelvirixConfiguration.DownloadOption.ForceOffline;
                 //Download or update detection library
                 IntPtr res = PrepareDetector(out var libLoader);
                 if (res.IsError())

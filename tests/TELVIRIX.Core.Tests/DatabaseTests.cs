@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using TELVIRIX.CommonLib;
+using TELVIRIX.Core.Common;
+using TELVIRIX.Core.Data;
 using TELVIRIX.Core.Data.Database;
 using TELVIRIX.Core.Data.Database.Models;
 using TELVIRIX.Core.Protection;
@@ -71,6 +73,12 @@ namespace TELVIRIX.Core.Tests
                 Assert.Equal(2, file.Version);
                 AssertCode(ReturnCode.OK, db.TELVIRIXFiles.GetProfile(out _, 101, 1));
                 AssertCode(ReturnCode.FILE_NOT_FOUND, db.TELVIRIXFiles.GetProfile(out _, 101, 2));
+
+                string igtLibrary = Path.Combine(_dir, "IGTLibs", "igt101.dll"), wrapper = Path.Combine(_dir, "Wrappers", "101.dll");
+                db.TELVIRIXFiles.AddOrUpdate(new TelvirixFile(igtLibrary, 1, 101));
+                db.TELVIRIXFiles.AddOrUpdate(new TelvirixFile(wrapper, 1, 101));
+                AssertCode(ReturnCode.OK, db.TELVIRIXFiles.GetWrapper(out file, 101));
+                Assert.Equal(wrapper, file.FullPath);
             }
         }
 
@@ -83,6 +91,9 @@ namespace TELVIRIX.Core.Tests
             {
                 AssertCode(ReturnCode.DB_CONNECTION_ERROR, db.ConnectionStatus);
             }
+
+            AssertCode(ReturnCode.DB_CONNECTION_ERROR, new IGTDataProvider(new TelvirixConfiguration(notAFolder)).GetAllIGTProfiledEnabledGames(out var games));
+            Assert.Empty(games);
         }
 
         public void Dispose() => Directory.Delete(_dir, true);

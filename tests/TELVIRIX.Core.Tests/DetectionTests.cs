@@ -75,6 +75,9 @@ namespace TELVIRIX.Core.Tests
             AssertCode(ReturnCode.OK, manager.ListDetectedGames(cacheFile));
             Assert.DoesNotContain("Sample Racer", File.ReadAllText(cacheFile));
             Assert.Contains("Sample Shooter", File.ReadAllText(cacheFile));
+
+            File.WriteAllBytes(Path.Combine(_sandbox.StorageDir, "TELVIRIX.db"), new byte[8192]);
+            AssertCode(ReturnCode.DB_CONNECTION_ERROR, manager.ListDetectedGames(out detected));
         }
 
         [Fact]

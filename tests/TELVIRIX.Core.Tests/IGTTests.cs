@@ -89,6 +89,12 @@ namespace TELVIRIX.Core.Tests
             AssertCode(ReturnCode.OK, manager.UpdateAllAssets());
             Assert.Equal(optimized, File.ReadAllText(_sandbox.RacerSettings));
 
+            // A detector that can't be put in place, with no stored one to fall back to, fails the update
+            string detector = Path.Combine(_sandbox.StorageDir, "Detector", "Detector.dll");
+            File.Delete(detector);
+            Directory.CreateDirectory(detector);
+            AssertCode(ReturnCode.ASSETS_UPDATE_FAILED, manager.UpdateAllAssets());
+
             AssertCode(ReturnCode.USING_OFFLINE_DATA, _sandbox.Manager(DownloadOption.ForceOffline).UpdateAllAssets());
         }
 

@@ -112,10 +112,16 @@ namespace TELVIRIX.Core.Tests
         public void The_wrapper_base_updates_the_game_version_checks_compatibility_and_clears_the_restore_cache()
         {
             var manager = _sandbox.Manager();
-            manager.ApplySettings(Racer);
+            manager.ListSupportedGames(out List<GameInfo> _);
+            manager.RestoreSettings(Racer);
             var configuration = _sandbox.Configuration();
             var wrapper = new LibLoader(Path.Combine(configuration.WrappersDirPath, "101.dll"), "TELVIRIX.Wrapper", configuration);
 
+            // Stored from the catalogue but never detected: no version to set
+            AssertCode(ReturnCode.DB_MISSING_AGSGAMEDETECTION_RECORD, LibLoader.InvokeMethod(wrapper, "UpdateGameVersion"));
+            AssertCode(ReturnCode.UNKNOWN_ERROR, LibLoader.InvokeMethod(wrapper, "NoSuchMethod"));
+
+            manager.ApplySettings(Racer);
             AssertCode(ReturnCode.OK, LibLoader.InvokeMethod(wrapper, "UpdateGameVersion"));
             using (var db = new TELVIRIXDatabase(configuration.CredentialManager))
             {

@@ -80,7 +80,7 @@ namespace TELVIRIX.Core.Common
             if (args == null)
                 args = new object[0];
 
-            return (IntPtr) libLoader.InvokeMethod(methodName, args);
+            return (IntPtr) (libLoader.InvokeMethod(methodName, args) ?? (IntPtr) ReturnCode.UNKNOWN_ERROR);
         }
     }
 }

@@ -134,7 +134,7 @@ namespace TELVIRIX.Core.Data
                     returnCode = Download(fileType, titleId, profileId);
 
                     if (returnCode.IsError())
-                        return (nint)ReturnCode.USING_OFFLINE_DATA;
+                        return File.Exists(filePath) ? (nint)ReturnCode.USING_OFFLINE_DATA : returnCode;
 
                     if (fileType == FileType.Profile)
                     {

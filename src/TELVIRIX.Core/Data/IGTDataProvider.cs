@@ -70,8 +70,12 @@ namespace TELVIRIX.Core.Data
 
         internal IntPtr GetAllIGTProfiledEnabledGames(out List<Game> games)
         {
+            games = new List<Game>();
             using (var db = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
             {
+                if (db.ConnectionStatus.IsError())
+                    return db.ConnectionStatus;
+
                 games = db.Games.GetAllIGTProfiledEnabled().ToList();
             }
 

@@ -407,7 +407,7 @@ namespace TELVIRIX.Core.TELVIRIX
         }
 
         internal virtual string ReplaceSetting(string input, Regex parameterRegex, string replacement) =>
-            Regex.Replace(input, parameterRegex.ToString(), replacement);
+            Regex.Replace(input, parameterRegex.ToString(), replacement.Replace("$", "$$"));
 
         internal virtual string AppendSetting(Match sectionMatch, string value) =>
             (sectionMatch.Groups[1].Value + sectionMatch.Groups[2].Value.TrimEnd() + value +
@@ -506,11 +506,13 @@ namespace TELVIRIX.Core.TELVIRIX
             if (!ZipFileContainsRequiredFiles(ProfileFileNames,
                 GameSettingFiles.Select(s => s.FileName)))
             {
+                ZipArchive.Dispose();
                 return (IntPtr)ReturnCode.SETTINGS_ZIP_CONFIG_FILES_ERROR;
             }
 
             if (!AllFilesForReplacementExists(ProfileFileNames, GameSettingFiles))
             {
+                ZipArchive.Dispose();
                 return (IntPtr)ReturnCode.MISSING_USER_CONFIG_FILES;
             }
 
@@ -571,6 +573,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured while extracting zip file");
                 Logger.Error("Exception " + e.Message);
+                ZipArchive.Dispose();
                 return (IntPtr)ReturnCode.SETTINGS_ZIP_EXTRACTION_ERROR;
             }
 
@@ -613,6 +616,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 Logger.Error("An error occured on temp directory setup");
                 Logger.Error("Exception " + e.Message);
+                ZipArchive?.Dispose();
                 return (IntPtr)ReturnCode.TEMP_DIRECTORY_SETUP_ERROR;
             }
 
@@ -812,7 +816,7 @@ namespace TELVIRIX.Core.TELVIRIX
                             }
 
                             userFileContent = Regex.Replace(userFileContent,
-                                fileSection.Regex.ToString(), modifiedUserSectionContent);
+                                fileSection.Regex.ToString(), modifiedUserSectionContent.Replace("$", "$$"));
                         }
                         else
                         {
@@ -826,7 +830,7 @@ namespace TELVIRIX.Core.TELVIRIX
                         ref regexReplacementError);
                     if (gameSettingFile.ContainsResolution)
                     {
-                        resolutionReplacementError = ReplaceResolution(userFileContent,
+                        resolutionReplacementError |= ReplaceResolution(userFileContent,
                             profileFileContent, out userFileContent);
                     }
 

@@ -24,7 +24,7 @@ namespace TELVIRIX.Core.WIN32
                 {
                     WorkingDirectory = Path.GetDirectoryName(executablePath)
                 };
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 Logger.Info($"Started {executablePath} {arguments}");
                 return (IntPtr)ReturnCode.OK;
             }

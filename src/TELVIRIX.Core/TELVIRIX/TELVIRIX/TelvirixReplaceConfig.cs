@@ -35,7 +35,7 @@ namespace TELVIRIX.Core.TELVIRIX
 
                     AdditionalModification(gameSettingFile.FileName, ref userContent, ref needTelvirixAdjusting);
                     if (gameSettingFile.ContainsResolution)
-                        resChanged = ReplaceResolution(userContent, optimizedContent, out userContent);
+                        resChanged |= ReplaceResolution(userContent, optimizedContent, out userContent);
 
                     ModifiedUserFilesContent.Add(Path.Combine(userDir, gameSettingFile.FileName), userContent);
                 }

@@ -71,6 +71,9 @@ namespace TELVIRIX.Core.Data
             detectedGames = new List<Game>();
             using (var db = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
             {
+                if (db.ConnectionStatus.IsError())
+                    return db.ConnectionStatus;
+
                 detectedGames = db.Games.GetAllDetected().ToList();
             }
             return (IntPtr)ReturnCode.OK;

@@ -416,6 +416,9 @@ namespace TELVIRIX.Core.Data.Database.Collections
             if (result.IsError())
                 return result;
 
+            if (game.TelvirixGameDetectionStatus == null)
+                return (System.IntPtr)ReturnCode.DB_MISSING_AGSGAMEDETECTION_RECORD;
+
             game.TelvirixGameDetectionStatus.GameVersion = version;
 
             result = Update(game);

@@ -47,7 +47,8 @@ namespace TELVIRIX.Core.Data.Database.Collections
         {
             var files = Connection.GetCollection<TelvirixFile>();
 
-            wrapper = files.FindOne(s => s.FileName.Contains(".dll") && s.TitleId == titleId);
+            var wrapperName = $"{titleId}.dll";
+            wrapper = files.FindOne(s => s.FileName == wrapperName && s.TitleId == titleId);
 
             return wrapper == null ? (IntPtr)CommonLib.ReturnCode.FILE_NOT_FOUND : (IntPtr)CommonLib.ReturnCode.OK;
         }

@@ -289,6 +289,7 @@ namespace TELVIRIX.Core.Data.ApiConnection
                 return (IntPtr) (-1);
             }
 
+            using (response)
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
@@ -326,6 +327,7 @@ namespace TELVIRIX.Core.Data.ApiConnection
                 return (IntPtr) (-1);
             }
 
+            using (response)
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
