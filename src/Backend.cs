@@ -57,7 +57,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -90,7 +90,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -112,7 +112,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -132,7 +132,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -190,7 +190,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -587,7 +587,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -609,7 +609,7 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 detectedGames = new List<GameInfo>();
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -659,7 +659,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
             return IntPtr.Zero;
         }
@@ -739,7 +739,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -848,7 +848,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -892,7 +892,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -916,7 +916,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -945,7 +945,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
         public IntPtr UpdateIGTStatus(int titleId)
@@ -962,7 +962,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1078,7 +1078,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.GetBaseException().Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1102,7 +1102,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1135,7 +1135,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1162,7 +1162,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
         public IntPtr ListAvailableGameProfiles(string cacheFilePath, string titleId)
@@ -1204,7 +1204,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1230,7 +1230,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -1258,7 +1258,7 @@ namespace TELVIRIX.Core.TELVIRIX
             catch (Exception ex)
             {
                 Logger.Error("Exception: " + ex.Message);
-                return new IntPtr(-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 

@@ -523,7 +523,7 @@ namespace TELVIRIX.Core.Data
             var returnCode = GetAllGameDataModels(out var gameDataModels);
             if (returnCode.IsError())
             {
-                return new IntPtr(2314);
+                return (IntPtr)ReturnCode.DB_NO_CONTENT;
             }
 
             // Merge with DB

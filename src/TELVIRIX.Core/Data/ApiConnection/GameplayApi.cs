@@ -82,11 +82,11 @@ namespace TELVIRIX.Core.Data.ApiConnection
 
             if (relatedProfiles == null)
             {
-                return (IntPtr) 400;
+                return (IntPtr)ReturnCode.API_NO_CONTENT;
             }
 
             version = relatedProfiles.Version;
-            return (IntPtr) 0;
+            return (IntPtr)ReturnCode.OK;
         }
 
         internal IntPtr GetGameProfileInfo(out object profileInfo, int titleId, string platformId)
@@ -104,7 +104,7 @@ namespace TELVIRIX.Core.Data.ApiConnection
 
             if (((dynamic) profileInfo).Count <= 0)
             {
-                return (IntPtr) 400;
+                return (IntPtr)ReturnCode.API_NO_CONTENT;
             }
 
             return ret;
@@ -127,7 +127,7 @@ namespace TELVIRIX.Core.Data.ApiConnection
 
             if (profilesInfo.Count <= 0)
             {
-                return (IntPtr) 400;
+                return (IntPtr)ReturnCode.API_NO_CONTENT;
             }
 
             return ret;
@@ -150,7 +150,7 @@ namespace TELVIRIX.Core.Data.ApiConnection
 
             if (igtsInfo.Count <= 0)
             {
-                return (IntPtr)400;
+                return (IntPtr)ReturnCode.API_NO_CONTENT;
             }
 
             return ret;
@@ -280,13 +280,13 @@ namespace TELVIRIX.Core.Data.ApiConnection
             {
                 Logger.Error("Connection error");
                 Logger.Error(webEx.Message);
-                return (IntPtr) 410;
+                return (IntPtr)ReturnCode.API_CONNECTION_ERROR;
             }
             catch (Exception genEx)
             {
                 Logger.Error("Unknown error while getting data");
                 Logger.Error(genEx.Message);
-                return (IntPtr) (-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
 
             using (response)
@@ -298,11 +298,11 @@ namespace TELVIRIX.Core.Data.ApiConnection
                         StreamReader sr = new StreamReader(stream, Encoding.UTF8);
                         returnedValue = sr.ReadToEnd();
                     }
-                    return (IntPtr) 0;
+                    return (IntPtr)ReturnCode.OK;
                 case HttpStatusCode.NoContent:
-                    return (IntPtr) 400;
+                    return (IntPtr)ReturnCode.API_NO_CONTENT;
                 default:
-                    return (IntPtr) 499;
+                    return (IntPtr)ReturnCode.API_UNEXPECTED_ERROR;
             }
         }
 
@@ -318,13 +318,13 @@ namespace TELVIRIX.Core.Data.ApiConnection
             {
                 Logger.Error("Connection Error");
                 Logger.Error(webEx.Message);
-                return (IntPtr) 410;
+                return (IntPtr)ReturnCode.API_CONNECTION_ERROR;
             }
             catch (Exception genEx)
             {
                 Logger.Error("Unknown error while downloading file");
                 Logger.Error(genEx.Message);
-                return (IntPtr) (-1);
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
 
             using (response)
@@ -341,11 +341,11 @@ namespace TELVIRIX.Core.Data.ApiConnection
                             stream.CopyTo(outputStream);
                         }
                     }
-                    return (IntPtr) 0;
+                    return (IntPtr)ReturnCode.OK;
                 case HttpStatusCode.NoContent:
-                    return (IntPtr) 400;
+                    return (IntPtr)ReturnCode.API_NO_CONTENT;
                 default:
-                    return (IntPtr) 499;
+                    return (IntPtr)ReturnCode.API_UNEXPECTED_ERROR;
             }
         }
 
