@@ -837,9 +837,9 @@ namespace TELVIRIX.Core.TELVIRIX
                     ModifiedUserFilesContent.Add(userFilePath, userFileContent);
                 }
 
-            return (IntPtr)(((regexReplacementError || resolutionReplacementError)
-                ? (int)ReturnCode.REGEX_REPLACEMENT_ERROR
-                : 0));
+            return (regexReplacementError || resolutionReplacementError)
+                ? (IntPtr)ReturnCode.REGEX_REPLACEMENT_ERROR
+                : IntPtr.Zero;
         }
 
         protected virtual IntPtr VerifyIsProfileActive()
@@ -1119,17 +1119,17 @@ namespace TELVIRIX.Core.TELVIRIX
             var maxSupportedResolution = GetMaxSupportedResolution();
             var recommendedHeight = profileResolutionHeightMatch.Groups[2].Value;
             var recommendedWidth = profileResolutionWidthMatch.Groups[2].Value;
-            if (!int.TryParse(recommendedHeight, out var recommendedIntWidthValue) ||
-                !int.TryParse(recommendedWidth, out var recommendedReadInt))
+            if (!int.TryParse(recommendedHeight, out var recommendedHeightValue) ||
+                !int.TryParse(recommendedWidth, out var recommendedWidthValue))
             {
                 Logger.Error("Failure when parsing recommended resolution values from profile file");
                 return true; //Failed to match regex
             }
 
-            if (recommendedIntWidthValue > maxSupportedResolution[1] ||
-                recommendedReadInt > maxSupportedResolution[0])
+            if (recommendedHeightValue > maxSupportedResolution[1] ||
+                recommendedWidthValue > maxSupportedResolution[0])
             {
-                Logger.Info($"Recommended resolution {recommendedReadInt}x{profileResolutionHeightMatch} " +
+                Logger.Info($"Recommended resolution {recommendedWidthValue}x{profileResolutionHeightMatch} " +
                             $"is higher than max supported by screen {maxSupportedResolution[0]}x{maxSupportedResolution[1]}");
                 modified = Regex.Replace(modified, ResolutionHeightRegex.ToString(),
                     profileResolutionHeightMatch.Groups[1] +

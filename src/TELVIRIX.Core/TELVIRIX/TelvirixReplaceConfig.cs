@@ -41,14 +41,14 @@ namespace TELVIRIX.Core.TELVIRIX
                 }
             }
 
-            return new IntPtr((needTelvirixAdjusting || resChanged) ? (int)ReturnCode.REGEX_REPLACEMENT_ERROR : (int)ReturnCode.OK);
+            return (IntPtr)((needTelvirixAdjusting || resChanged) ? ReturnCode.REGEX_REPLACEMENT_ERROR : ReturnCode.OK);
         }
 
         protected override IntPtr VerifyIsProfileActive()
         {
             var ret = base.VerifyIsProfileActive();
 
-            if (ret == new IntPtr((int)ReturnCode.SETTINGS_NOT_APPLICABLE))
+            if (ret == (IntPtr)ReturnCode.SETTINGS_NOT_APPLICABLE)
             {
                 foreach (var userDir in UserSettingsDirectories)
                 {
@@ -57,7 +57,7 @@ namespace TELVIRIX.Core.TELVIRIX
                         if (File.Exists(Path.Combine(userDir, gameSettingFile.FileName)))
                         {
                             Logger.Warning($"Settings mismatch but {gameSettingFile.FileName} file exists so the settings can be applied");
-                            ret = new IntPtr((int)ReturnCode.SETTINGS_NOT_OPTIMIZED);
+                            ret = (IntPtr)ReturnCode.SETTINGS_NOT_OPTIMIZED;
                         }
                     }
                 }
@@ -85,7 +85,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 }
             }
 
-            return new IntPtr((int)res);
+            return (IntPtr)res;
         }
     }
 }
