@@ -30,7 +30,7 @@ namespace TELVIRIX.Core.Data
         /// <summary>
         /// Downloads or updates TELVIRIX detector
         /// </summary>
-        internal nint DownloadOrUpdateDetector()
+        internal IntPtr DownloadOrUpdateDetector()
         {
             return DownloadOrUpdate(FileType.Detector);
         }
@@ -40,7 +40,7 @@ namespace TELVIRIX.Core.Data
         /// </summary>
         /// <param name="titleId">Game titleId, can be found in API</param>
         /// <returns>ReturnCode of the operation</returns>
-        internal nint DownloadOrUpdateWrapper(int titleId)
+        internal IntPtr DownloadOrUpdateWrapper(int titleId)
         {
             return DownloadOrUpdate(FileType.Wrapper, titleId);
         }
@@ -50,7 +50,7 @@ namespace TELVIRIX.Core.Data
         /// </summary>
         /// <param name="titleId">TitleId of the game profile to update/download</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
-        internal nint DownloadOrUpdateProfile(int titleId, int profileId = 1)
+        internal IntPtr DownloadOrUpdateProfile(int titleId, int profileId = 1)
         {
             return DownloadOrUpdate(FileType.Profile, titleId, profileId);
         }
@@ -58,7 +58,7 @@ namespace TELVIRIX.Core.Data
         /// <summary>
         /// Downloads or updates IGT manager
         /// </summary>
-        internal nint DownloadOrUpdateIGTManager()
+        internal IntPtr DownloadOrUpdateIGTManager()
         {
             return DownloadOrUpdate(FileType.IGTManager);
         }
@@ -68,7 +68,7 @@ namespace TELVIRIX.Core.Data
         /// </summary>
         /// <param name="titleId">Game titleId, can be found in API</param>
         /// <returns>ReturnCode of the operation</returns>
-        internal nint DownloadOrUpdateIGTLibrary(int titleId)
+        internal IntPtr DownloadOrUpdateIGTLibrary(int titleId)
         {
             return DownloadOrUpdate(FileType.IGTLibrary, titleId);
         }
@@ -79,7 +79,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="fileType">Type of file to download/update</param>
         /// <param name="titleId">TitleId of the game file to update/download, can be found in API</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
-        private nint DownloadOrUpdate(FileType fileType, int? titleId = null, int? profileId = null)
+        private IntPtr DownloadOrUpdate(FileType fileType, int? titleId = null, int? profileId = null)
         {
             string filePath;
             switch (fileType)
@@ -103,7 +103,7 @@ namespace TELVIRIX.Core.Data
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
             }
 
-            nint returnCode;
+            IntPtr returnCode;
             int currentVersion;
 
             switch (TelvirixConfiguration.DownloadMode)
@@ -115,12 +115,12 @@ namespace TELVIRIX.Core.Data
 
                         // Server error - offline mode
                         if (returnCode.IsError())
-                            return (nint)ReturnCode.USING_OFFLINE_DATA;
+                            return (IntPtr)ReturnCode.USING_OFFLINE_DATA;
                         
                         // Local file up to date
                         GetLocalFileVersion(out var localVersion, filePath);
                         if (localVersion >= currentVersion)
-                            return (nint)ReturnCode.OK;
+                            return (IntPtr)ReturnCode.OK;
                     }
                     else
                     {
@@ -134,7 +134,7 @@ namespace TELVIRIX.Core.Data
                     returnCode = Download(fileType, titleId, profileId);
 
                     if (returnCode.IsError())
-                        return File.Exists(filePath) ? (nint)ReturnCode.USING_OFFLINE_DATA : returnCode;
+                        return File.Exists(filePath) ? (IntPtr)ReturnCode.USING_OFFLINE_DATA : returnCode;
 
                     if (fileType == FileType.Profile)
                     {
@@ -168,15 +168,15 @@ namespace TELVIRIX.Core.Data
                         switch (fileType)
                         {
                             case FileType.Detector:
-                                return (nint)ReturnCode.DETECTOR_DLL_NOT_FOUND;
+                                return (IntPtr)ReturnCode.DETECTOR_DLL_NOT_FOUND;
                             case FileType.Wrapper:
-                                return (nint)ReturnCode.WRAPPER_DLL_NOT_FOUND;
+                                return (IntPtr)ReturnCode.WRAPPER_DLL_NOT_FOUND;
                             case FileType.Profile:
-                                return (nint)ReturnCode.SETTINGS_ZIP_NOT_FOUND;
+                                return (IntPtr)ReturnCode.SETTINGS_ZIP_NOT_FOUND;
                             case FileType.IGTManager:
-                                return (nint)ReturnCode.IGT_MANAGER_DLL_NOT_FOUND;
+                                return (IntPtr)ReturnCode.IGT_MANAGER_DLL_NOT_FOUND;
                             case FileType.IGTLibrary:
-                                return (nint)ReturnCode.IGT_LIBRARY_NOT_FOUND;
+                                return (IntPtr)ReturnCode.IGT_LIBRARY_NOT_FOUND;
                             default:
                                 throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
                         }
@@ -185,7 +185,7 @@ namespace TELVIRIX.Core.Data
                     return returnCode;
 
                 default:
-                    return (nint)ReturnCode.UNKNOWN_ERROR;
+                    return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
         }
 
@@ -196,7 +196,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="titleId">TitleId of the game file to update/download</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
         /// <returns><see cref="ReturnCode"/>.OK on success, other negative ReturnCode on error</returns>
-        private nint Download(FileType fileType, int? titleId = null, int? profileId = null)
+        private IntPtr Download(FileType fileType, int? titleId = null, int? profileId = null)
         {
             string zipName;
             string filePath;
@@ -231,27 +231,27 @@ namespace TELVIRIX.Core.Data
 
             Logger.Info($"Downloading files to {tempZipPath}");
 
-            nint returnCode;
+            IntPtr returnCode;
             switch (fileType)
             {
                 case FileType.Detector:
-                    returnCode = Retry.OnExpectedValue(()=>Api.DownloadDetectorZip(tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
+                    returnCode = Retry.OnExpectedValue(()=>Api.DownloadDetectorZip(tempZipPath), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Wrapper:
                     returnCode = Retry.OnExpectedValue(() => Api.DownloadWrapperZip(titleId.Value, tempZipPath),
-                        (nint)ReturnCode.API_CONNECTION_ERROR);
+                        (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Profile:
                     returnCode = Retry.OnExpectedValue(() =>
                         Api.DownloadGameProfile(TelvirixConfiguration.PlatformId, titleId.Value,
-                            profileId.Value, tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
+                            profileId.Value, tempZipPath), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTManager:
-                    returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTManagerZip(tempZipPath), (nint)ReturnCode.API_CONNECTION_ERROR);
+                    returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTManagerZip(tempZipPath), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTLibrary:
                     returnCode = Retry.OnExpectedValue(() => Api.DownloadIGTLibZip(titleId.Value, tempZipPath),
-                        (nint)ReturnCode.API_CONNECTION_ERROR);
+                        (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, "Wrong file type provided");
@@ -273,7 +273,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="titleId">TitleId of the game file to update/download</param>
         /// <param name="profileId">ProfileId of the game profile to download</param>
         /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.DB_OPERATION_EXCEPTION"/> on db error</returns>
-        private nint AddOrUpdateFileVersion(int currentVersion, string filePath, int? titleId = null,
+        private IntPtr AddOrUpdateFileVersion(int currentVersion, string filePath, int? titleId = null,
             int? profileId = null)
         {
             using (var telvirixDb = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
@@ -287,7 +287,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="zipPath">Path of the zip file to extract</param>
         /// <param name="destinationPath">Destination path for extraction</param>
         /// <returns><see cref="ReturnCode"/>.OK on success</returns>
-        protected nint ExtractFile(string zipPath, string destinationPath)
+        protected IntPtr ExtractFile(string zipPath, string destinationPath)
         {
             var zipFilePath = new FileInfo(zipPath);
             var tempDir = zipFilePath.DirectoryName;
@@ -305,27 +305,27 @@ namespace TELVIRIX.Core.Data
                 Logger.Error($"I/O error while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.FILE_EXTRACT_IO_ERROR;
+                return (IntPtr)ReturnCode.FILE_EXTRACT_IO_ERROR;
             }
             catch (UnauthorizedAccessException e)
             {
                 Logger.Error($"Unauthorized access while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.FILE_EXTRACT_UNAUTHORIZED_ACCESS_ERROR;
+                return (IntPtr)ReturnCode.FILE_EXTRACT_UNAUTHORIZED_ACCESS_ERROR;
             }
             catch (Exception e)
             {
                 Logger.Error($"Unknown error while extracting {zipName}:");
                 Logger.Error(e.Message);
                 Storage.ClearDirectory(tempDir, true);
-                return (nint)ReturnCode.UNKNOWN_ERROR;
+                return (IntPtr)ReturnCode.UNKNOWN_ERROR;
             }
 
             Storage.ClearDirectory(tempDir, true);
             Logger.Info($"Detector extracted to {TelvirixConfiguration.DetectorPath}");
 
-            return (nint)ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -333,17 +333,17 @@ namespace TELVIRIX.Core.Data
         /// </summary>
         /// <param name="filePath">Path of the file to check</param>
         /// <returns><see cref="ReturnCode"/>.OK - file found, <see cref="ReturnCode"/>.FILE_NOT_FOUND - file not found</returns>
-        private nint CheckLocalFile(string filePath)
+        private IntPtr CheckLocalFile(string filePath)
         {
             if (File.Exists(filePath))
             {
                 Logger.Verbose($"{Path.GetFileName(filePath)} file found");
-                return (nint)ReturnCode.OK;
+                return (IntPtr)ReturnCode.OK;
             }
             else
             {
                 Logger.Warning($"{Path.GetFileName(filePath)} file not found");
-                return (nint)ReturnCode.FILE_NOT_FOUND;
+                return (IntPtr)ReturnCode.FILE_NOT_FOUND;
             }
         }
 
@@ -354,33 +354,33 @@ namespace TELVIRIX.Core.Data
         /// <param name="fileType">Type of file to get version for on API</param>
         /// <param name="titleId">TitleId of the game file to get version for, can be found in API</param>
         /// <param name="profileId">ProfileId of the profile to get version for</param>
-        private nint GetCurrentFileVersion(out int currentVersion, FileType fileType, int? titleId = null,
+        private IntPtr GetCurrentFileVersion(out int currentVersion, FileType fileType, int? titleId = null,
             int? profileId = null)
         {
             currentVersion = -1;
             int version = currentVersion;
-            nint returnCode;
+            IntPtr returnCode;
             switch (fileType)
             {
                 case FileType.Detector:
-                    returnCode = Retry.OnExpectedValue(() => Api.GetDetectorVersion(out version), (nint)ReturnCode.API_CONNECTION_ERROR);
+                    returnCode = Retry.OnExpectedValue(() => Api.GetDetectorVersion(out version), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Wrapper:
                     returnCode = Retry.OnExpectedValue(() => Api.GetWrapperVersion(out version, titleId.Value),
-                        (nint)ReturnCode.API_CONNECTION_ERROR);
+                        (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.Profile:
                     returnCode = Retry.OnExpectedValue(() =>
                         Api.GetGameProfileVersion(out version, TelvirixConfiguration.PlatformId, titleId.Value,
-                            profileId.Value), (nint)ReturnCode.API_CONNECTION_ERROR);
+                            profileId.Value), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTManager:
                     returnCode = 
-                        Retry.OnExpectedValue(() => Api.GetIGTManagerVersion(out version), (nint)ReturnCode.API_CONNECTION_ERROR);
+                        Retry.OnExpectedValue(() => Api.GetIGTManagerVersion(out version), (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 case FileType.IGTLibrary:
                     returnCode = Retry.OnExpectedValue(() => Api.GetIGTLibVersion(titleId.Value, out version),
-                        (nint)ReturnCode.API_CONNECTION_ERROR);
+                        (IntPtr)ReturnCode.API_CONNECTION_ERROR);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
@@ -389,7 +389,7 @@ namespace TELVIRIX.Core.Data
                 return returnCode;
 
             currentVersion = version;
-            return (nint)ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -398,9 +398,9 @@ namespace TELVIRIX.Core.Data
         /// <param name="localVersion">Returned out param of the version</param>
         /// <param name="filePath">Path to the file to get the version for</param>
         /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.DB_ENTRY_NOT_FOUND"/> when no version found</returns>
-        private nint GetLocalFileVersion(out int localVersion, string filePath)
+        private IntPtr GetLocalFileVersion(out int localVersion, string filePath)
         {
-            nint returnCode;
+            IntPtr returnCode;
             TelvirixFile telvirixFile;
 
             using (var telvirixDb = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
@@ -413,11 +413,11 @@ namespace TELVIRIX.Core.Data
             {
                 Logger.Warning("Unable to get " + Path.GetFileName(filePath) + " version from DB");
                 localVersion = -1;
-                return (nint)ReturnCode.DB_ENTRY_NOT_FOUND;
+                return (IntPtr)ReturnCode.DB_ENTRY_NOT_FOUND;
             }
 
             localVersion = telvirixFile.Version;
-            return (nint)ReturnCode.OK;
+            return (IntPtr)ReturnCode.OK;
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace TELVIRIX.Core.Data
         /// <param name="profileId">ProfileId of the game profile to download</param>
         /// <param name="profilePath">Path to the game profile</param>
         /// <returns><see cref="ReturnCode.OK"/> on success, <see cref="ReturnCode.UNKNOWN_ERROR"/> otherwise</returns>
-        internal nint UpdateProfileDbEntry(int titleId, int profileId, string profilePath)
+        internal IntPtr UpdateProfileDbEntry(int titleId, int profileId, string profilePath)
         {
             using (var telvirixDb = new TELVIRIXDatabase(TelvirixConfiguration.CredentialManager))
             {
