@@ -44,7 +44,7 @@ namespace TELVIRIX.Core.TELVIRIX
             try
             {
                 ApiDataProvider apiDataProvider = new ApiDataProvider(TELVIRIXConfiguration);
-                var res = apiDataProvider.GetAllGames(out List<global::TELVIRIX.Core.Data.Database.Models.Game> games);
+                var res = apiDataProvider.GetAllGames(out List<Data.Database.Models.Game> games);
 
                 if (res.IsError())
                 {
@@ -261,7 +261,7 @@ namespace TELVIRIX.Core.TELVIRIX
 
         private IntPtr RemoveOptimizationStatus(int titleId)
         {
-            global::TELVIRIX.Core.Data.Database.Models.TelvirixGameStatus status = new global::TELVIRIX.Core.Data.Database.Models.TelvirixGameStatus
+            Data.Database.Models.TelvirixGameStatus status = new Data.Database.Models.TelvirixGameStatus
             {
                 GameOptimizationStatus = 0,
                 ProfileUsed = null
@@ -342,7 +342,7 @@ namespace TELVIRIX.Core.TELVIRIX
         #endregion
 
         #region Game Verification
-        private IntPtr VerifyTelvirixStatus(ref List<global::TELVIRIX.Core.Data.Database.Models.Game> games)
+        private IntPtr VerifyTelvirixStatus(ref List<Data.Database.Models.Game> games)
         {
             var apiDataProvider = new ApiDataProvider(TELVIRIXConfiguration);
             var res = apiDataProvider.CheckAllGamesProfileAvailability(out Dictionary<int, bool> result, games);
@@ -370,13 +370,13 @@ namespace TELVIRIX.Core.TELVIRIX
             return apiDataProvider.AddOrUpdateGames(games);
         }
 
-        private IntPtr VerifyIGTStatus(ref List<global::TELVIRIX.Core.Data.Database.Models.Game> games)
+        private IntPtr VerifyIGTStatus(ref List<Data.Database.Models.Game> games)
         {
-            var iGTDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
+            var igtDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
 
             string platformId = TELVIRIXConfiguration.PlatformId;
 
-            var res = iGTDataProvider.CheckAllGamesIGTAvailability(out Dictionary<int, Data.Database.Models.TelvirixIGTModule> iGTResult, games, platformId);
+            var res = igtDataProvider.CheckAllGamesIGTAvailability(out Dictionary<int, Data.Database.Models.TelvirixIGTModule> igtResult, games, platformId);
             if (res.IsError())
             {
                 return res;
@@ -386,9 +386,9 @@ namespace TELVIRIX.Core.TELVIRIX
             {
                 if (game.TelvirixIGTStatus == null)
                 {
-                    game.TelvirixIGTStatus = new global::TELVIRIX.Core.Data.Database.Models.TelvirixIGTStatus();
+                    game.TelvirixIGTStatus = new Data.Database.Models.TelvirixIGTStatus();
                 }
-                var module = iGTResult[game.TitleId];
+                var module = igtResult[game.TitleId];
                 if (module == null)
                 {
                     game.TelvirixIGTStatus.SetStatusDiscreet(StatusGeneric.Unavailable, StatusProfiled.Unavailable);
@@ -425,7 +425,7 @@ namespace TELVIRIX.Core.TELVIRIX
                 return res;
             }
 
-            return iGTDataProvider.AddOrUpdateGames(games);
+            return igtDataProvider.AddOrUpdateGames(games);
         }
 
         private IntPtr CheckAvailableProfiles(ref List<GameInfo> gamesList)
@@ -476,7 +476,7 @@ namespace TELVIRIX.Core.TELVIRIX
         {
             string graphics = "";
             //Getting the ID for discrete video controller.
-            VideoController discreteVideoController = videoControllers.Select(x => x).FirstOrDefault(x => x.Discrete && x.Enabled);
+            VideoController discreteVideoController = videoControllers.FirstOrDefault(x => x.Discrete && x.Enabled);
 
             if (discreteVideoController != null)
             {
@@ -857,8 +857,8 @@ namespace TELVIRIX.Core.TELVIRIX
             Logger.Info("Enabling IGT Profile");
             try
             {
-                IGTDataProvider iGTDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
-                var res = iGTDataProvider.GetGame(out Data.Database.Models.Game game, titleId);
+                IGTDataProvider igtDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
+                var res = igtDataProvider.GetGame(out Data.Database.Models.Game game, titleId);
                 if (res.IsError())
                 {
                     return res;
@@ -1115,14 +1115,14 @@ namespace TELVIRIX.Core.TELVIRIX
         {
             try
             {
-                IGTDataProvider iGTDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
+                IGTDataProvider igtDataProvider = new IGTDataProvider(TELVIRIXConfiguration);
                 var res = PrepareWrapper(out LibLoader libLoader, titleId, false, 1);
                 if (res.IsError())
                 {
                     return res;
                 }
                 res = LibLoader.InvokeMethod(libLoader, "IsProfileActive", profileId);
-                iGTDataProvider.GetAllIGTProfiledEnabledGames(out var gamesWithEnabledIGTProfiles);
+                igtDataProvider.GetAllIGTProfiledEnabledGames(out var gamesWithEnabledIGTProfiles);
                 if (res == (IntPtr)ReturnCode.IGT_POSSIBLE_BUT_NOT_ENABLED && gamesWithEnabledIGTProfiles.Count > 0)
                 {
                     if (gamesWithEnabledIGTProfiles.Select(s => s.TitleId).ToList().Contains(titleId))
@@ -1178,7 +1178,7 @@ namespace TELVIRIX.Core.TELVIRIX
             optimizableGames = new List<GameInfo>();
             try
             {
-                List<global::TELVIRIX.Core.Data.Database.Models.Game> knownGames;
+                List<Data.Database.Models.Game> knownGames;
                 IntPtr res;
                 using (var context = new TELVIRIXDatabase(TELVIRIXConfiguration.CredentialManager))
                 {
