@@ -78,14 +78,14 @@ namespace TELVIRIX.Core.Data.ApiConnection
             }
 
             dynamic profileInfoObject = profileInfo;
-            var relatedProfiles = ((IEnumerable)profileInfoObject).Cast<dynamic>().FirstOrDefault(s => s.ProfileId == profileId);
+            var relatedProfile = ((IEnumerable)profileInfoObject).Cast<dynamic>().FirstOrDefault(s => s.ProfileId == profileId);
 
-            if (relatedProfiles == null)
+            if (relatedProfile == null)
             {
                 return (IntPtr)ReturnCode.API_NO_CONTENT;
             }
 
-            version = relatedProfiles.Version;
+            version = relatedProfile.Version;
             return (IntPtr)ReturnCode.OK;
         }
 
