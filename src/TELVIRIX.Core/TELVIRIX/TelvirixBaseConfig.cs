@@ -1219,7 +1219,7 @@ namespace TELVIRIX.Core.TELVIRIX
                     var backupFilePath = Path.Combine(directoryNumber.ToString(), fileName);
                     Logger.Info($"Copying {fileName}");
                     Logger.Info($"From: {GetBackupTempFilePath(backupFilePath)}");
-                    Logger.Info($"To: {Path.Combine(noSavedFile)}");
+                    Logger.Info($"To: {noSavedFile}");
                     File.Copy(GetBackupTempFilePath(backupFilePath), noSavedFile, true);
                 }
             }
